@@ -1,6 +1,7 @@
 /*
- * One heading of the launcher's application list: its title, whether its programs are started for
- * the selected tax year, and a button command for each of its applications.
+ * One heading of the launcher's application list: its title and a button command for each of its
+ * applications. Whether the heading is year-specific is already built into those commands, so it
+ * is not kept here.
  */
 using System.Collections.ObjectModel;
 using Launcher.ViewModel;
@@ -12,13 +13,10 @@ namespace Launcher.Model
         public ProductHeader(string title, bool yearSpecific, ReadOnlyCollection<CommandViewModel> applications)
         {
             Title = title;
-            YearSpecific = yearSpecific;
             Applications = applications;
         }
 
         public string Title { get; private set; }
-
-        public bool YearSpecific { get; private set; }
 
         public ReadOnlyCollection<CommandViewModel> Applications { get; private set; }
     }
