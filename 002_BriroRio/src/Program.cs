@@ -26,11 +26,6 @@ namespace BriroRio
 
             try
             {
-                if (File.Exists(aoutFile))
-                {
-                    File.Delete(aoutFile);
-                }
-
                 IDriveInfo[] aDrives = DiskDriveHelperFactory.Helper.Info.GetDrives();
 
                 XDocument doc = new XDocument(
@@ -67,11 +62,17 @@ namespace BriroRio
                     }
                 }
 
+                if (File.Exists(aoutFile))
+                {
+                    File.Delete(aoutFile);
+                }
+
                 doc.Save(aoutFile);
             }
             catch (Exception e)
             {
-
+                Console.Error.WriteLine(e.Message);
+                Environment.ExitCode = 1;
             }
             
         }//Main

@@ -25,6 +25,18 @@ namespace BriroSuite.Tests
             Assert.Equal("Fixed", (string)root.Attribute("type"));
             Assert.Equal("true", (string)root.Attribute("is_local"));
         }
+
+        [Fact]
+        public void UnwritableOutputFileFailsTheRun()
+        {
+            string folder = ProgramRunner.NewTempFolder();
+            string outFile = Path.Combine(folder, "missing", "drives.xml");
+            string exe = Path.Combine(ProgramRunner.OutputFolder("002_BriroRio/src"), "BriroRio.exe");
+
+            string output;
+            Assert.Equal(1, ProgramRunner.Run(exe, "-outfile=\"" + outFile + "\"", folder, out output));
+            Assert.False(File.Exists(outFile));
+        }
     }
 
     public class PriteTixTests
