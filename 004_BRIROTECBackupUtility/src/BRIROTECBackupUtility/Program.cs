@@ -371,7 +371,7 @@ namespace BRIROTECBackupUtility
 
     private static void SaveProgress(object sender, Ionic.Zip.SaveProgressEventArgs e)
     {
-      if (e.EventType == Ionic.Zip.ZipProgressEventType.Saving_BeforeWriteEntry)
+      if (e.EventType == Ionic.Zip.ZipProgressEventType.Saving_BeforeWriteEntry && !Console.IsOutputRedirected)
       {
         int progressValue = (e.EntriesSaved + 1) * 100 / e.EntriesTotal;
         ProgressBar(progressValue);
