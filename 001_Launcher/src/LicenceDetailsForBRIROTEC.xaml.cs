@@ -747,6 +747,7 @@ namespace Launcher
                 }
                 catch
                 {
+                    MessageBox.Show("The licence server could not be reached. Please check your internet connection and try again.", "Licence Updates", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
                 finally
                 {
@@ -756,12 +757,13 @@ namespace Launcher
 
             if (connectOk)
             {
+                IrisLicenseKey[] newKeys = null;
                 if (updatesFound)
                 {
                     // New keys are written to the XML as Downloaded, so they appear in the pending
                     // grid. Rows whose expiry or label were refreshed are picked up by the reload
                     // that follows.
-                    IrisLicenseKey[] newKeys = GetNewKeys(keys);
+                    newKeys = GetNewKeys(keys);
                     if (newKeys != null && newKeys.Count() > 0)
                     {
                         try
@@ -780,51 +782,51 @@ namespace Launcher
                         updatesFound = false;
                     if (LicenceUpdatesFound)
                         GetInactiveLicences();
-
-                    var window = Launcher.Model.BrowserFunctions.GetActiveWindow();
-                    // The loop repeats while nothing at all has changed. Each pass shows a dialog
-                    // owned by the active window; "try again" downloads and filters again, and any
-                    // other answer leaves the loop.
-                    while (!updatesFound && !LicenceUpdatesFound && !UpdatesAvailableToExistingLicence)
-                    {
-                        var errorWindow = new TryAgainMessageBox();
-                        errorWindow.lblmsg.Content = "There are currently no updates available to your licences.";
-                        ShowDialog(errorWindow, window);
-                        this.Cursor = System.Windows.Input.Cursors.Wait;
-                        if (errorWindow.tryAgain)
-                        {
-                            errorWindow.tryAgain = false;
-                            try
-                            {
-                                keys = lm.DownloadLicencesByCustID(custId);
-                                newKeys = GetNewKeys(keys);
-                                if (newKeys.Count() == 0)
-                                    updatesFound = false;
-                                else
-                                    updatesFound = AddToInactiveLicenceGrid(newKeys);
-                            }
-                            catch
-                            {
-                            }
-                        }
-                        else
-                        {
-                            this.Cursor = System.Windows.Input.Cursors.Arrow;
-                            break;
-                        }
-                        errorWindow = null;
-                    }
-                    //Need to check when there is no new licences and existing licences are getting updated
-                    if (UpdatesAvailableToExistingLicence)
-                        GetActiveLicences();
-
-                    if (LicenceUpdatesFound)
-                        GetInactiveLicences();
-
-                    // The cursor is reset here because the retry loop sets it to Wait on every
-                    // pass.
-                    this.Cursor = System.Windows.Input.Cursors.Arrow;
                 }
+
+                var window = Launcher.Model.BrowserFunctions.GetActiveWindow();
+                // The loop repeats while nothing at all has changed. Each pass shows a dialog
+                // owned by the active window; "try again" downloads and filters again, and any
+                // other answer leaves the loop.
+                while (!updatesFound && !LicenceUpdatesFound && !UpdatesAvailableToExistingLicence)
+                {
+                    var errorWindow = new TryAgainMessageBox();
+                    errorWindow.lblmsg.Content = "There are currently no updates available to your licences.";
+                    ShowDialog(errorWindow, window);
+                    this.Cursor = System.Windows.Input.Cursors.Wait;
+                    if (errorWindow.tryAgain)
+                    {
+                        errorWindow.tryAgain = false;
+                        try
+                        {
+                            keys = lm.DownloadLicencesByCustID(custId);
+                            newKeys = GetNewKeys(keys);
+                            if (newKeys.Count() == 0)
+                                updatesFound = false;
+                            else
+                                updatesFound = AddToInactiveLicenceGrid(newKeys);
+                        }
+                        catch
+                        {
+                        }
+                    }
+                    else
+                    {
+                        this.Cursor = System.Windows.Input.Cursors.Arrow;
+                        break;
+                    }
+                    errorWindow = null;
+                }
+                //Need to check when there is no new licences and existing licences are getting updated
+                if (UpdatesAvailableToExistingLicence)
+                    GetActiveLicences();
+
+                if (LicenceUpdatesFound)
+                    GetInactiveLicences();
+
+                // The cursor is reset here because the retry loop sets it to Wait on every
+                // pass.
+                this.Cursor = System.Windows.Input.Cursors.Arrow;
             }
         }
 

@@ -372,9 +372,10 @@ namespace Launcher
             if (SystemParameters.PrimaryScreenWidth < this.Width || SystemParameters.PrimaryScreenHeight < this.Height)
                 this.WindowState = WindowState.Maximized;
 
-            // The icon is chosen by comparing the restored width with _currentSize. A saved width
-            // of 1020 against the initial 285 shows the collapse icon; a width of 285 shows the
-            // expand icon.
+            // The icon and the toggle state are chosen by comparing the restored width with
+            // _currentSize. A saved width of 1020 against the initial 285 shows the collapse icon;
+            // a width of 285 shows the expand icon.
+            _expanded = this.Width != _currentSize;
             if (this.Width == _currentSize)
             {
                 BitmapImage bi3 = new BitmapImage();
@@ -719,7 +720,8 @@ namespace Launcher
         /// Walks the inactive-licence file and updates each row from its current key. Rows already
         /// activated in the cloud are removed. Keys whose ProductId differs from the compared
         /// literal get Expiry and ProductType from the key. The rest get type and usage from the
-        /// licence web service through GetLicenceDetails.
+        /// licence web service through GetLicenceDetails, and keep their values when it returns
+        /// none. The file is then written back.
         /// </summary>
         private void RefreshInactiveLicenceGrid()
         {
@@ -729,7 +731,7 @@ namespace Launcher
             {
                 DataSet ds = new DataSet();
                 ds.ReadXml(path);
-                foreach (DataRow r in ds.Tables[0].Rows)
+                foreach (DataRow r in ds.Tables[0].Select())
                 {
                     IrisLicenseKey key = lm.GetLicenceKey(r["ProductKey"].ToString());
                     if (key != null)
@@ -746,13 +748,17 @@ namespace Launcher
                         else
                         {
                             InactiveLicence il = GetLicenceDetails(key);
-                            r["ProductType"] = il.ProductType;
-                            r["Expiry"] = il.ExpiryDate;
-                            r["Used"] = il.Used;
-                            r["Available"] = il.Avaialble;
+                            if (il != null)
+                            {
+                                r["ProductType"] = il.ProductType;
+                                r["Expiry"] = il.ExpiryDate;
+                                r["Used"] = il.Used;
+                                r["Available"] = il.Avaialble;
+                            }
                         }
                     }
                 }
+                ds.WriteXml(path);
             }
         }
         /// <summary>

@@ -302,23 +302,25 @@ namespace Launcher.Model
 
             try
             {
-                RegistryKey regkey = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings", false);
-                if (regkey != null)
+                using (RegistryKey regkey = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings", false))
                 {
-                    string regData = regkey.GetValue("ProxyEnable").ToString();
-
-                    if (!string.IsNullOrEmpty(regData))
+                    if (regkey != null)
                     {
-                        if (regData.Equals("1"))
-                        {
-                            reVal = "true";
-                        }
-                        else
-                        {
-                            reVal = "false";
-                        }
-                    }
+                        string regData = regkey.GetValue("ProxyEnable").ToString();
 
+                        if (!string.IsNullOrEmpty(regData))
+                        {
+                            if (regData.Equals("1"))
+                            {
+                                reVal = "true";
+                            }
+                            else
+                            {
+                                reVal = "false";
+                            }
+                        }
+
+                    }
                 }
             }
             catch
@@ -651,21 +653,23 @@ namespace Launcher.Model
         private int GetEmployeeNamesByCompany(string companyPath, string taxYear)
         {
 
-            OleDbConnection connect = new OleDbConnection(@"Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + companyPath + ";Persist Security Info=False");
-            // The inner DISTINCT removes duplicates before COUNT, so an employee with many
-            // transactions counts once. "transaction" is bracketed because it is a reserved word
-            // in Jet SQL.
-            string query = "SELECT COUNT(*) AS empcount FROM (SELECT DISTINCT Employee FROM [transaction] where Date  between ? and ?)";
-            OleDbCommand cmd = new OleDbCommand(query, connect);
-            int year = Int32.Parse("20" + taxYear);
-            cmd.Parameters.Add("@fromDate", OleDbType.Date).Value = new DateTime(year, 4, 1);
-            cmd.Parameters.Add("@toDate", OleDbType.Date).Value = new DateTime(year + 1, 3, 31);
+            using (OleDbConnection connect = new OleDbConnection(@"Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + companyPath + ";Persist Security Info=False"))
+            {
+                // The inner DISTINCT removes duplicates before COUNT, so an employee with many
+                // transactions counts once. "transaction" is bracketed because it is a reserved word
+                // in Jet SQL.
+                string query = "SELECT COUNT(*) AS empcount FROM (SELECT DISTINCT Employee FROM [transaction] where Date  between ? and ?)";
+                OleDbCommand cmd = new OleDbCommand(query, connect);
+                int year = Int32.Parse("20" + taxYear);
+                cmd.Parameters.Add("@fromDate", OleDbType.Date).Value = new DateTime(year, 4, 1);
+                cmd.Parameters.Add("@toDate", OleDbType.Date).Value = new DateTime(year + 1, 3, 31);
 
-            connect.Open();
-            // Jet returns COUNT(*) as a 32-bit integer, so the direct cast holds.
-            int iNoOfEmployees = (int)cmd.ExecuteScalar();
+                connect.Open();
+                // Jet returns COUNT(*) as a 32-bit integer, so the direct cast holds.
+                int iNoOfEmployees = (int)cmd.ExecuteScalar();
 
-            return iNoOfEmployees;
+                return iNoOfEmployees;
+            }
         }
 
 
@@ -680,35 +684,37 @@ namespace Launcher.Model
             int iNumberOfEmplNonZero = 0;
 
             string psCompanyPath = CreateTaxExpensedbconnection();
-            OleDbConnection connMenu = new OleDbConnection(@"Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + psCompanyPath + @"\company.mdb;Persist Security Info=False");
-
-            string query = "SELECT CompanyNo, Company FROM Company";
-            DataSet ds = new DataSet();
-
-            connMenu.Open();
-            OleDbDataAdapter da = new OleDbDataAdapter(query, connMenu);
-            da.Fill(ds);
-            foreach (DataRow compRow in ds.Tables[0].Rows)
+            using (OleDbConnection connMenu = new OleDbConnection(@"Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + psCompanyPath + @"\company.mdb;Persist Security Info=False"))
             {
 
-                // Each company has its own database named from the CompanyNo column. For example,
-                // company 7 maps to "TE0007.mdb".
-                String sCompanyMdbPath = psCompanyPath + "\\" + String.Format("TE000{0}.mdb", compRow["CompanyNo"].ToString());
-                int i = GetEmployeeNamesByCompany(sCompanyMdbPath, taxYear);
+                string query = "SELECT CompanyNo, Company FROM Company";
+                DataSet ds = new DataSet();
 
-                if (i > 0)
+                connMenu.Open();
+                OleDbDataAdapter da = new OleDbDataAdapter(query, connMenu);
+                da.Fill(ds);
+                foreach (DataRow compRow in ds.Tables[0].Rows)
                 {
-                    iNumberOfEmplNonZero = iNumberOfEmplNonZero + 1;
+
+                    // Each company has its own database named from the CompanyNo column. For example,
+                    // company 7 maps to "TE0007.mdb".
+                    String sCompanyMdbPath = psCompanyPath + "\\" + String.Format("TE000{0}.mdb", compRow["CompanyNo"].ToString());
+                    int i = GetEmployeeNamesByCompany(sCompanyMdbPath, taxYear);
+
+                    if (i > 0)
+                    {
+                        iNumberOfEmplNonZero = iNumberOfEmplNonZero + 1;
+                    }
+                    else
+                    {
+                        // An early exit: the remaining companies are not examined, and the total so
+                        // far is discarded.
+                        return 0;
+                    }
                 }
-                else
-                {
-                    // An early exit: the remaining companies are not examined, and the total so
-                    // far is discarded.
-                    return 0;
-                }
+
+                return iNumberOfEmplNonZero;
             }
-
-            return iNumberOfEmplNonZero;
         }
 
         /// <summary>
@@ -922,8 +928,7 @@ namespace Launcher.Model
         /// <summary>
         /// Returns the two most recent tax years as two-digit strings, newest first, where each tax
         /// year starts on 1 April. Before 1 April of year N it returns N-1 and N-2. From 1 April
-        /// on, it returns N and N-1. If the date parse fails, the array is empty and no per-year
-        /// keys are produced.
+        /// on, it returns N and N-1.
         /// </summary>
         public string[] Get2RecentTaxYears()
         {
@@ -931,10 +936,7 @@ namespace Launcher.Model
             try
             {
                 DateTime todayDate = DateTime.Today;
-                // The "01-Apr-" text is parsed with the current culture. A culture that does not
-                // accept English month abbreviations throws here, and that leads to the empty
-                // array.
-                DateTime cond = DateTime.Parse("01-Apr-" + todayDate.Year);
+                DateTime cond = new DateTime(todayDate.Year, 4, 1);
                 if (DateTime.Compare(todayDate, cond) < 0)
                 {
                     taxYear.Add((todayDate.Year - 1).ToString().Substring(2));

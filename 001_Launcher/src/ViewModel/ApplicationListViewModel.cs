@@ -685,7 +685,8 @@ namespace Launcher.ViewModel
 
         /// <summary>
         /// For year-specific entries the path is a format string whose {0} takes the last two
-        /// digits of a year. The entry counts as found if a file exists for any year in _taxYears:
+        /// digits of a year, or for Ctax{0}.exe from 2008 on, the single Ctax.exe. The entry counts
+        /// as found if a file exists for any year in _taxYears:
         /// C:\P\App{0}.exe with years 2016 and 2015 checks App16.exe, then App15.exe. On success
         /// exactly one command is added to the caller's list and true is returned, which ends the
         /// caller's search so the application is not added twice.
@@ -702,8 +703,10 @@ namespace Launcher.ViewModel
                     foreach (string year in _taxYears)
                     {
                         // Substring(2, 2) expects year strings of at least four characters, which
-                        // CreateTaxYearDetails produces for four-digit bounds.
-                        if (File.Exists(string.Format(path, year.Substring(2, 2))))
+                        // CreateTaxYearDetails produces for four-digit bounds. From 2008 on, a
+                        // Ctax{0}.exe path is the single Ctax.exe, as at launch.
+                        string exePath = path.EndsWith("Ctax{0}.exe") && Int32.Parse(year) >= 2008 ? string.Format(path, "pf").Replace("Ctaxpf.exe", "Ctax.exe") : string.Format(path, year.Substring(2, 2));
+                        if (File.Exists(exePath))
                         {
                             exeExists = true;
                             break;

@@ -27,7 +27,7 @@ namespace Launcher.ViewModel
         const string ConfigXMLName = "BRIROTEC_userconfig.xml";
         const string RootElement = "config";
 
-        ObservableCollection<FolderListViewModel> _folderList;
+        ObservableCollection<FolderListViewModel> _folderList = new ObservableCollection<FolderListViewModel>();
         RelayCommand _addDirectoryCommand;
         /// <summary>
         /// Adding or deleting a folder sets this to true; nothing in this class clears it, so

@@ -153,7 +153,7 @@ namespace Launcher.ViewModel
             }
             finally
             {
-                System.Windows.Input.Mouse.SetCursor(System.Windows.Input.Cursors.None);
+                System.Windows.Input.Mouse.SetCursor(System.Windows.Input.Cursors.Arrow);
             }
         }
 
