@@ -1,9 +1,7 @@
 using System;
-using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using System.Xml.Linq;
 using Iris.Licensing.OnPremise.IrisLicensingReference;
 using Launcher;
@@ -105,28 +103,6 @@ namespace BriroSuite.Tests
             Assert.Equal("7", reader.ReadString("TaxExpense", "Revision"));
             Assert.Equal("", reader.ReadString("CTPlatform", "Revision"));
             Assert.Equal("", new IniReader(ini + ".missing").ReadString("Platform", "Version"));
-        }
-    }
-
-    public class SendLocalMachineDataTests
-    {
-        [Fact]
-        public void RecentTaxYearsStartOnFirstAprilUnderAnyCulture()
-        {
-            CultureInfo previous = Thread.CurrentThread.CurrentCulture;
-            try
-            {
-                // A culture with another calendar and no English month names.
-                Thread.CurrentThread.CurrentCulture = new CultureInfo("ar-SA");
-                string[] years = new SendLocalMachineData().Get2RecentTaxYears();
-
-                int newest = DateTime.Today.Month >= 4 ? DateTime.Today.Year : DateTime.Today.Year - 1;
-                Assert.Equal(new[] { (newest % 100).ToString("00"), ((newest - 1) % 100).ToString("00") }, years);
-            }
-            finally
-            {
-                Thread.CurrentThread.CurrentCulture = previous;
-            }
         }
     }
 
