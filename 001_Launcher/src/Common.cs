@@ -484,8 +484,6 @@ namespace Launcher
             }
             if (ldetails != null)
             {
-                int UsedCount = ldetails.TATotalLicences + ldetails.TrustsTotalLicences + ldetails.CompanyTotalLicences;
-                int RemainingCount = ldetails.TALicencesAvailable + ldetails.TrustsLicencesAvailable + ldetails.CompanyLicencesAvailable;
                 UsedInfo = "";
                 AvailableInfo = "";
                 // Categories are added in the order TA, CT, TR, each only when its total is above

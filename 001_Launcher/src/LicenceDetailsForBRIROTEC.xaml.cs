@@ -504,7 +504,7 @@ namespace Launcher
                             licences.WriteXml(invalidLicenceFilePath);
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 { }
             }
 
@@ -697,7 +697,7 @@ namespace Launcher
                 var custId = config.Element(RootElement).Element("CustId");
                 if ((custId != null) && (config.Element(RootElement).Element("CustId").Value != ""))
                 {
-                    CustID = config.Element(RootElement).Element("CustId").Value.ToString();
+                    CustID = config.Element(RootElement).Element("CustId").Value;
                 }
             }
             if (CustID.Length > 0)

@@ -327,7 +327,7 @@ namespace Launcher
                     GetActiveLicences();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 MessageBox.Show("Registration failed. Please try again.", "Activate", MessageBoxButton.OK, MessageBoxImage.Exclamation);
             }
@@ -392,7 +392,7 @@ namespace Launcher
                         }
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
 
                 }
@@ -458,7 +458,7 @@ namespace Launcher
                     messageBox = null;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
                 while (!processOK)
@@ -495,12 +495,6 @@ namespace Launcher
             {
                 if (licenceInfo != null)
                 {
-
-                    int totalLics = licenceInfo.TATotalLicences + licenceInfo.TrustsTotalLicences + licenceInfo.CompanyTotalLicences;
-
-                    int licAvailable = licenceInfo.TALicencesAvailable + licenceInfo.TrustsLicencesAvailable + licenceInfo.CompanyLicencesAvailable;
-
-
                     // Usage is listed only for products whose total is above zero, with used =
                     // total minus available. For example, TA total 5 with 2 available and Trusts
                     // total 3 with 3 available give Used "TA 3, TR 0" and Available "TA 2, TR 3".
@@ -653,7 +647,7 @@ namespace Launcher
                 {
                     if (configDoc.Element(RootElement).Element("CustId").Value != "")
                     {
-                        custID = configDoc.Element(RootElement).Element("CustId").Value.ToString();
+                        custID = configDoc.Element(RootElement).Element("CustId").Value;
                     }
                 }
             }
@@ -666,7 +660,7 @@ namespace Launcher
 
                 foreach (string key in licences)
                 {
-                    IrisLicenseKey licenceKey = lmanager.GetLicenceKey(key.ToString());
+                    IrisLicenseKey licenceKey = lmanager.GetLicenceKey(key);
                     if (licenceKey != null)
                     {
                         keys.Add(licenceKey);
@@ -715,7 +709,7 @@ namespace Launcher
                         hasNewLicence=false;
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     while (!processOK)
                     {
@@ -852,10 +846,6 @@ namespace Launcher
 
                     if (licDetails != null)
                     {
-                        int totalLics = licDetails.TATotalLicences + licDetails.TrustsTotalLicences + licDetails.CompanyTotalLicences;
-                        int licAvailable = licDetails.TALicencesAvailable + licDetails.TrustsLicencesAvailable + licDetails.CompanyLicencesAvailable;
-
-
                         // "N/A" remains when no product has a total above zero. For example, TA
                         // total 4 with 1 available and Company total 2 with 2 available give Used
                         // "TA 3, CT 0" and Available "TA 1, CT 2".

@@ -623,7 +623,7 @@ namespace Launcher
             {
                 try
                 {
-                    IrisLicenseKey lk = licMgr.GetLicenceKey(key);
+                    licMgr.GetLicenceKey(key);
                 }
                 catch
                 {
@@ -668,7 +668,7 @@ namespace Launcher
                 if (configXDoc.Element(RootElement).Element("CustId").Value != "")
                 {
 
-                    custID = configXDoc.Element(RootElement).Element("CustId").Value.ToString();
+                    custID = configXDoc.Element(RootElement).Element("CustId").Value;
                 }
             }
             if (custID.Length > 0)
@@ -687,7 +687,7 @@ namespace Launcher
             {
                 foreach (string key in licences)
                 {
-                    IrisLicenseKey licKey = lm.GetLicenceKey(key.ToString());
+                    IrisLicenseKey licKey = lm.GetLicenceKey(key);
                     if (licKey != null)
                         lics.Add(licKey);
                 }
@@ -781,7 +781,7 @@ namespace Launcher
                 {
                    
                     DateTime lastCheck;
-                    if (DateTime.TryParse(configXDoc.Element(RootElement).Element("LastLicenceCheckDt").Value.ToString(), out lastCheck))
+                    if (DateTime.TryParse(configXDoc.Element(RootElement).Element("LastLicenceCheckDt").Value, out lastCheck))
                     {
                         if (lastCheck >= DateTime.Now.Date)
                             return;
@@ -931,8 +931,6 @@ namespace Launcher
                         inactKeys[cnt] = new InactiveLicence { ProductKey = key.LicenceGuid, ProductType = GetProductType(key.Restrictions), ExpiryDate = key.EndDate.ToShortDateString() };
                         if (details != null)
                         {
-                            int total = details.TATotalLicences + details.TrustsTotalLicences + details.CompanyTotalLicences;
-                            int available = details.TALicencesAvailable + details.TrustsLicencesAvailable + details.CompanyLicencesAvailable;
                             inactKeys[cnt].Used = "";
                             inactKeys[cnt].Avaialble = "";
                             if (details.TATotalLicences > 0)
@@ -1015,7 +1013,6 @@ namespace Launcher
         /// </summary>
         private InactiveLicence GetLicenceDetails(IrisLicenseKey key)
         {
-            int cnt = 0;
             bool ok = true;
             InactiveLicence inactKey = new InactiveLicence();
             LicenceManager licMgr = Common.licMgr();
@@ -1031,8 +1028,6 @@ namespace Launcher
                     inactKey = new InactiveLicence { ProductKey = key.LicenceGuid, ProductType = GetProductType(key.Restrictions), ExpiryDate = key.EndDate.ToShortDateString() };
                     if (details != null)
                     {
-                        int total = details.TATotalLicences + details.TrustsTotalLicences + details.CompanyTotalLicences;
-                        int available = details.TALicencesAvailable + details.TrustsLicencesAvailable + details.CompanyLicencesAvailable;
                         inactKey.Used = "";
                         inactKey.Avaialble = "";
                         if (details.TATotalLicences > 0)
@@ -1063,7 +1058,6 @@ namespace Launcher
                     {
                         ok = false;
                     }
-                    cnt++;
                 }
                 catch (Exception)
                 {

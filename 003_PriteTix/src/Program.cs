@@ -35,7 +35,6 @@ namespace PriteTix
                 var startSucceeded = false;
                 string startExe = null;
                 string startParams = null;
-                string updateDir = null;
                 string sourceDir = null;
                 string tempDir = null;
                 try

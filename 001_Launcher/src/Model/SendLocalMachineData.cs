@@ -601,7 +601,7 @@ namespace Launcher.Model
 
             try
             {
-                pairs.Add(new DataKeyValuePair { Key = "CustomerName", Value = GetCustName().ToString() });
+                pairs.Add(new DataKeyValuePair { Key = "CustomerName", Value = GetCustName() });
             }
             catch { }
 
@@ -1035,7 +1035,7 @@ namespace Launcher.Model
                 // here, before the licence-file scan.
                 if (custEle != null && xdoc.Element("config").Element("CustId").Value != "")
                 {
-                    matchedCustID = xdoc.Element("config").Element("CustId").Value.ToString();
+                    matchedCustID = xdoc.Element("config").Element("CustId").Value;
                 }
             }
             // A configured id short-circuits the lookup, so no licence files are read at all.
@@ -1081,7 +1081,7 @@ namespace Launcher.Model
                         IrisLicenseKey l = null;
                         // GetLicenceKey returns null for codes it cannot resolve, and those codes
                         // are skipped.
-                        l = manager.GetLicenceKey(element.ToString());
+                        l = manager.GetLicenceKey(element);
                         if (l != null)
                         {
                             keysList.Add(l);
@@ -1102,7 +1102,7 @@ namespace Launcher.Model
                     foreach (String element in downloadedLicenses)
                     {
                         IrisLicenseKey l = null;
-                        l = manager.GetLicenceKey(element.ToString());
+                        l = manager.GetLicenceKey(element);
                         if (l != null)
                         {
                             keysList.Add(l);

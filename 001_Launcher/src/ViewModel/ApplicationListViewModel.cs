@@ -439,7 +439,7 @@ namespace Launcher.ViewModel
                 {
                     // The list is built in descending order, so the first entry is the newest
                     // year.
-                    this.SelectedTaxYear = _taxYears[0].ToString(); 
+                    this.SelectedTaxYear = _taxYears[0]; 
                 }
                 this.LoadApplicationList(xdoc);
                 //Release memory
@@ -458,7 +458,7 @@ namespace Launcher.ViewModel
                     {
                         if (regKey != null)
                         {
-                            regKey.SetValue("Folder", Environment.CurrentDirectory.ToString());
+                            regKey.SetValue("Folder", Environment.CurrentDirectory);
                         }
                     }
                 }
@@ -1162,7 +1162,7 @@ namespace Launcher.ViewModel
                 {
                     // The date is written with ToShortDateString and read with DateTime.TryParse,
                     // both using the current culture.
-                    if (DateTime.TryParse(xdoc.Element("config").Element("NextPhomehomeDataCheck").Value.ToString(), out nextDate))
+                    if (DateTime.TryParse(xdoc.Element("config").Element("NextPhomehomeDataCheck").Value, out nextDate))
                     {
                         DateTime currentDate = DateTime.Now;
                         if (currentDate.Date >= nextDate)

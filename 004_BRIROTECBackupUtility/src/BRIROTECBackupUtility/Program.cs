@@ -155,7 +155,7 @@ namespace BRIROTECBackupUtility
         }
         catch (Exception ex)
         {
-          Console.WriteLine("Unable to write to a log file {0} for this reason - {1}\n\n ", _errorLogFile, ex.Message.ToString());
+          Console.WriteLine("Unable to write to a log file {0} for this reason - {1}\n\n ", _errorLogFile, ex.Message);
         }
         finally
         {
@@ -306,7 +306,7 @@ namespace BRIROTECBackupUtility
       }
       catch (Exception ex)
       {
-        _logError.Add(ex.Message.ToString());
+        _logError.Add(ex.Message);
       }
 
       return (_logError.Count > 0 ? ExitCode.Fail : ExitCode.Success);
