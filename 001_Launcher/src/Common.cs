@@ -535,9 +535,9 @@ namespace Launcher
         /// </summary>
         public static string GetProductType(LicenceRestriction[] restrict, bool activeState)
         {
-            bool nni = false;
-            bool nnc = false;
-            bool nnt = false;
+            bool hasTaxAssistant = false;
+            bool hasCompany = false;
+            bool hasTrusts = false;
             string buildLicString = "";
             int res = 0;
 
@@ -552,14 +552,14 @@ namespace Launcher
                     case "i":
                         if (activeState)
                         {
-                            Boolean.TryParse(r.RestrictionValue, out nni);
+                            Boolean.TryParse(r.RestrictionValue, out hasTaxAssistant);
                             break;
                         }
                         else
                         {
                             if (Int32.TryParse(r.RestrictionValue, out res))
                             {
-                                nni = res > 0 ? true : false;
+                                hasTaxAssistant = res > 0 ? true : false;
                             }
 
                         }
@@ -567,28 +567,28 @@ namespace Launcher
                     case "c":
                         if (activeState)
                         {
-                            Boolean.TryParse(r.RestrictionValue, out nnc);
+                            Boolean.TryParse(r.RestrictionValue, out hasCompany);
                             break;
                         }
                         else
                         {
                             if (Int32.TryParse(r.RestrictionValue, out res))
                             {
-                                nnc = res > 0 ? true : false;
+                                hasCompany = res > 0 ? true : false;
                             }
                         }
                         break;
                     case "t":
                         if (activeState)
                         {
-                            Boolean.TryParse(r.RestrictionValue, out nnt);
+                            Boolean.TryParse(r.RestrictionValue, out hasTrusts);
                             break;
                         }
                         else
                         {
                             if (Int32.TryParse(r.RestrictionValue, out res))
                             {
-                                nnt = res > 0 ? true : false;
+                                hasTrusts = res > 0 ? true : false;
                             }
                         }
                         break;
@@ -602,22 +602,22 @@ namespace Launcher
             // Trusts. i and c give Tax Assistant and Company. c and t give Company and Trusts. i
             // and t give Tax Assistant and Trusts. No flags give an empty string.
             buildLicString = "";
-            if (nni)
+            if (hasTaxAssistant)
             {
                 buildLicString = "Tax Assistant";
             }
 
-            if (nnc)
+            if (hasCompany)
             {
                 if (buildLicString.Length > 0)
                 {
-                    if (nnt) { buildLicString = buildLicString + ", "; }
+                    if (hasTrusts) { buildLicString = buildLicString + ", "; }
                     else { buildLicString = buildLicString + " and "; }
                 }
                 buildLicString = buildLicString + "Company";
             }
 
-            if (nnt)
+            if (hasTrusts)
             {
                 if (buildLicString.Length > 0) { buildLicString = buildLicString + " and "; }
                 buildLicString = buildLicString + "Trusts";

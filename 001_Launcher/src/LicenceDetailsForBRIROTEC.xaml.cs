@@ -93,19 +93,19 @@ namespace Launcher
         {
             // The pending grid is rebuilt entirely from this file on every call, so the file alone
             // decides what the grid shows.
-            string invalidLicenceFilePath = Path.Combine(System.Environment.CurrentDirectory, "InactiveLicences.xml");
+            string inactiveLicenceFilePath = Path.Combine(System.Environment.CurrentDirectory, "InactiveLicences.xml");
             InActiveDataItem row = new InActiveDataItem();
             // The grid is cleared before the existence check, so a missing file leaves it empty
             // rather than stale.
             InActiveLicenceGrid.Items.Clear();
-            if (File.Exists(invalidLicenceFilePath))
+            if (File.Exists(inactiveLicenceFilePath))
             {
                 try
                 {
                     DataSet licences = new DataSet();
                     // ReadXml infers the schema from the file, and Tables[0] is the Licence table
                     // that CreateDeactivateList writes.
-                    licences.ReadXml(invalidLicenceFilePath);
+                    licences.ReadXml(inactiveLicenceFilePath);
                     foreach (DataRow licenceRow in licences.Tables[0].Rows)
                     {
                         // Rows marked Activate are skipped because their licence now exists as a
@@ -472,17 +472,17 @@ namespace Launcher
                 foreach (IrisLicenseKey ilk in keys) newKeys.Add(ilk);
             }
 
-            string invalidLicenceFilePath = Environment.CurrentDirectory + "\\InactiveLicences.xml";
+            string inactiveLicenceFilePath = Environment.CurrentDirectory + "\\InactiveLicences.xml";
 
             LicenceUpdatesFound = false;
 
 
-            if (File.Exists(invalidLicenceFilePath))
+            if (File.Exists(inactiveLicenceFilePath))
             {
                 try
                 {
                     DataSet licences = new DataSet();
-                    licences.ReadXml(invalidLicenceFilePath);
+                    licences.ReadXml(inactiveLicenceFilePath);
                     foreach (DataRow licenceRow in licences.Tables[0].Rows)
                     {
                         // Keys already in InactiveLicences.xml are not new either. Their row's
@@ -501,7 +501,7 @@ namespace Launcher
                             newKeys.Remove(ilk);
                         }
                         if (LicenceUpdatesFound)
-                            licences.WriteXml(invalidLicenceFilePath);
+                            licences.WriteXml(inactiveLicenceFilePath);
                     }
                 }
                 catch (Exception)
@@ -618,13 +618,13 @@ namespace Launcher
         {
             // Inserts or updates the row for one licence, keyed by ProductKey, and rewrites the
             // whole file. Every grid move between active and pending goes through this method.
-            string invalidLicenceFilePath = Path.Combine(System.Environment.CurrentDirectory, "InactiveLicences.xml");
+            string inactiveLicenceFilePath = Path.Combine(System.Environment.CurrentDirectory, "InactiveLicences.xml");
             DataSet invalidKeys = new DataSet();
             invalidKeys.DataSetName = "InactiveLicences";
             // The first call creates a table named "Licence" with ProductKey as the primary key
             // and six string columns. Later calls read the file and rely on the schema ReadXml
             // infers from it.
-            if (!System.IO.File.Exists(invalidLicenceFilePath))
+            if (!System.IO.File.Exists(inactiveLicenceFilePath))
             {
 
                 DataTable InactiveLicences = new DataTable();
@@ -645,13 +645,13 @@ namespace Launcher
                 // available, status.
                 InactiveLicences.Rows.Add(licenceKey.ProductKey, licenceKey.ProductType, licenceKey.ExpiryDate, licenceKey.Used, licenceKey.Avaialble, status);
                 invalidKeys.Tables.Add(InactiveLicences);
-                invalidKeys.WriteXml(invalidLicenceFilePath);
+                invalidKeys.WriteXml(inactiveLicenceFilePath);
                 return;
             }
             bool rowExist = false;
 
 
-            invalidKeys.ReadXml(invalidLicenceFilePath);
+            invalidKeys.ReadXml(inactiveLicenceFilePath);
             // For an existing key, only ProductType and Status change. Expiry, Used and Available
             // keep the values from the first write.
             foreach (DataRow excludedRow in invalidKeys.Tables[0].Rows)
@@ -671,7 +671,7 @@ namespace Launcher
                 // rows.
                 invalidKeys.Tables[0].Rows.Add(licenceKey.ProductKey, licenceKey.ProductType, licenceKey.ExpiryDate, licenceKey.Used, licenceKey.Avaialble, status);
             }
-            invalidKeys.WriteXml(invalidLicenceFilePath);
+            invalidKeys.WriteXml(inactiveLicenceFilePath);
 
         }
         #endregion
@@ -909,13 +909,13 @@ namespace Launcher
         void RefreshOnManualRegistration()
         {
             string[] licences = lm.GetAllDownloadedLicenses();
-            string invalidLicenceFilePath = Path.Combine(System.Environment.CurrentDirectory, "InactiveLicences.xml");
+            string inactiveLicenceFilePath = Path.Combine(System.Environment.CurrentDirectory, "InactiveLicences.xml");
 
             bool isAnyLicenceUpdated = false;
             DataSet invalidKeys = new DataSet();
-            if (File.Exists(invalidLicenceFilePath))
+            if (File.Exists(inactiveLicenceFilePath))
             {
-                invalidKeys.ReadXml(invalidLicenceFilePath);
+                invalidKeys.ReadXml(inactiveLicenceFilePath);
                 foreach (DataRow licenceRow in invalidKeys.Tables[0].Rows)
                 {
                     if (Array.IndexOf(licences, licenceRow["ProductKey"].ToString()) >= 0 && licenceRow["Status"].ToString() != "Kill")
@@ -925,7 +925,7 @@ namespace Launcher
                     }
                 }
                 if (isAnyLicenceUpdated)
-                    invalidKeys.WriteXml(invalidLicenceFilePath);
+                    invalidKeys.WriteXml(inactiveLicenceFilePath);
             }
         }
 

@@ -184,8 +184,8 @@ namespace Launcher
                 // runs only when the licence manager reports a connection.
                 string pt_path = reader.ReadString("Platform", "DatabaseDir");
                 string te_path = reader.ReadString("TaxExpense", "DatabaseDir");
-                LicenceManager transAzMgr = Common.licMgr();
-                if (transAzMgr.IsConnectedToInternet())
+                LicenceManager licMgr = Common.licMgr();
+                if (licMgr.IsConnectedToInternet())
                 {
                     // A dedicated thread keeps the network calls out of the constructor. Threads
                     // start as foreground threads by default, so this one keeps the process alive
@@ -769,7 +769,7 @@ namespace Launcher
         /// </summary>
         private void SyncLicencesingInfo()
         {
-            LicenceManager transAzMgr = Common.licMgr();
+            LicenceManager licMgr = Common.licMgr();
             string custID = GetCustID();
             bool downloaded = false;
             bool newLicence = true;
@@ -799,7 +799,7 @@ namespace Launcher
                 {
                     // Any exception in the download or in GetNewKeys is swallowed, which leaves
                     // newLicFound false and the date unstamped.
-                    downloadedLicences = transAzMgr.DownloadLicencesByCustID(custID);
+                    downloadedLicences = licMgr.DownloadLicencesByCustID(custID);
                     downloaded = true;
                     // An empty download counts as a completed check: the date is stamped and
                     // nothing is marked as new.
@@ -886,12 +886,12 @@ namespace Launcher
             {
                 if (MessageBox.Show("You have the following new module(s) to activate.\r\n\n" + _addOnLicence.AddOnList + " \nWould you like to do this now?", "New modules available", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                 {
-                    LicenceManager transAzMgr = Common.licMgr();
+                    LicenceManager licMgr = Common.licMgr();
                     try
                     {
                         Mouse.SetCursor(Cursors.Wait);
-                        transAzMgr.RemoveDrummohrLicence(_addOnLicence.licenceKey);
-                        transAzMgr.ActivateDrummohrLicence(_addOnLicence.licenceKey, _addOnLicence.TA, _addOnLicence.CT, _addOnLicence.TR);
+                        licMgr.RemoveDrummohrLicence(_addOnLicence.licenceKey);
+                        licMgr.ActivateDrummohrLicence(_addOnLicence.licenceKey, _addOnLicence.TA, _addOnLicence.CT, _addOnLicence.TR);
                         MessageBox.Show("Registration was successful.", "New modules available", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                     }
                     catch (Exception ex)
@@ -1093,7 +1093,7 @@ namespace Launcher
         /// </summary>
         private string GetProductType(LicenceRestriction[] restrict)
         {
-            bool indemnityExists = false;
+            bool taxAssistantExists = false;
             bool companyExists = false;
             bool trustsExists = false;
             string type = "";
@@ -1106,7 +1106,7 @@ namespace Launcher
                         if (r.RestrictionValue != "")
                         {
                             int.TryParse(r.RestrictionValue, out val);
-                            indemnityExists = (val > 0);
+                            taxAssistantExists = (val > 0);
                         }
                         break;
                     case "c":
@@ -1125,7 +1125,7 @@ namespace Launcher
                         break;
                 }
             }
-            if (indemnityExists)
+            if (taxAssistantExists)
                 type = "Tax Assistant";
             if (companyExists)
             {

@@ -49,16 +49,16 @@ namespace Launcher.ViewModel
         {
             get
             {
-                string prdIcon = string.Empty;
+                string prdBG = string.Empty;
                 if (_isBRIROTEC)
                 {
-                    prdIcon = Properties.Resources.ProductAboutBGPath_BRIROTEC;
+                    prdBG = Properties.Resources.ProductAboutBGPath_BRIROTEC;
                 }
                 else
                 {
-                    prdIcon = Properties.Resources.ProductAboutBGPath_DRM;
+                    prdBG = Properties.Resources.ProductAboutBGPath_DRM;
                 }
-                return prdIcon;
+                return prdBG;
             }
         }
 

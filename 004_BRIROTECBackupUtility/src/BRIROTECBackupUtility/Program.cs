@@ -46,7 +46,7 @@ namespace BRIROTECBackupUtility
 
       string installername = "InstallerName";
       string dataFolder = "DataFolder";
-      string bacupPath = "BackupPath";
+      string backupPath = "BackupPath";
       string errorlogPath = "ErrorlogPath";
       string infologPath = "InfologPath";
 
@@ -74,9 +74,9 @@ namespace BRIROTECBackupUtility
         else
           MissingArgumentMessage(dataFolder);
 
-        if (clArgs.ContainsKey(bacupPath))
+        if (clArgs.ContainsKey(backupPath))
         {
-          _backupFileName = clArgs[bacupPath];
+          _backupFileName = clArgs[backupPath];
           try
           {
             FileInfo fileInfo = new FileInfo(_backupFileName);
@@ -90,14 +90,14 @@ namespace BRIROTECBackupUtility
           {
             StringBuilder logMessage = new StringBuilder();
             logMessage
-              .AppendFormat("Invalid '{0}' argument [{1}].", bacupPath, _backupFileName)
+              .AppendFormat("Invalid '{0}' argument [{1}].", backupPath, _backupFileName)
               .AppendLine()
               .AppendFormat("Exception Raised: {0}", ExceptionToDetailsHelper.ExceptionToDetailsString(ex, true));
             LogMessage(logMessage.ToString());
           }
         }
         else
-          MissingArgumentMessage(bacupPath);
+          MissingArgumentMessage(backupPath);
 
         if (clArgs.ContainsKey(errorlogPath))
         {
@@ -132,7 +132,7 @@ namespace BRIROTECBackupUtility
             .AppendLine("Syntax:")
             .AppendFormat("BRIROTECBackupUtility.exe -{0}=[\"Platform\"|\"CT\"|\"TE\"] ", installername)
             .AppendFormat("-{0}=\"<datafolder>\" ", dataFolder)
-            .AppendFormat("-{0}=\"<dbackupfilename>\" ", bacupPath)
+            .AppendFormat("-{0}=\"<dbackupfilename>\" ", backupPath)
             .AppendFormat("-{0}=\"<logfolder>\" ", infologPath)
             .AppendFormat("-{0}=\"<errorlogfolder>\" ", errorlogPath)
             .AppendLine()
@@ -330,10 +330,10 @@ namespace BRIROTECBackupUtility
 
     static bool ReadConfig(string installerName)
     {
-      string exePath = string.Empty;
+      string configFilePath = string.Empty;
       if (File.Exists(System.AppDomain.CurrentDomain.SetupInformation.ConfigurationFile))
       {
-        exePath = ConfigurationManager.AppSettings["ConfigFileName"].ToString();
+        configFilePath = ConfigurationManager.AppSettings["ConfigFileName"].ToString();
       }
       else
       {
@@ -342,13 +342,13 @@ namespace BRIROTECBackupUtility
 
       bool returnValue = false;
 
-      if(!File.Exists(exePath))
-        throw new Exception(string.Format("The config file could not be found - {0}", exePath));
+      if(!File.Exists(configFilePath))
+        throw new Exception(string.Format("The config file could not be found - {0}", configFilePath));
 
       try
       {
         XmlDocument doc = new XmlDocument();
-        doc.Load(exePath);
+        doc.Load(configFilePath);
 
         XmlSerializer ser = new XmlSerializer(typeof(List<BackupSetting>));
         TextReader reader = new StringReader(doc.OuterXml);
@@ -363,7 +363,7 @@ namespace BRIROTECBackupUtility
       }
       catch (Exception ex)
       {
-        throw new Exception(string.Format("Error while reading the config file - {0} \n\r {1}", exePath, ex.Message));
+        throw new Exception(string.Format("Error while reading the config file - {0} \n\r {1}", configFilePath, ex.Message));
       }
 
       return returnValue;
