@@ -14,7 +14,7 @@ namespace BriroSuite.Tests
             string folder = ProgramRunner.NewTempFolder();
             string outFile = Path.Combine(folder, "drives.xml");
             File.WriteAllText(outFile, "old content");
-            string exe = Path.Combine(ProgramRunner.OutputFolder("002_BriroRio/src"), "BriroRio.exe");
+            string exe = Path.Combine(ProgramRunner.OutputFolder("BriroRio"), "BriroRio.exe");
 
             string output;
             Assert.Equal(0, ProgramRunner.Run(exe, "-outfile=\"" + outFile + "\"", folder, out output));
@@ -31,7 +31,7 @@ namespace BriroSuite.Tests
         {
             string folder = ProgramRunner.NewTempFolder();
             string outFile = Path.Combine(folder, "missing", "drives.xml");
-            string exe = Path.Combine(ProgramRunner.OutputFolder("002_BriroRio/src"), "BriroRio.exe");
+            string exe = Path.Combine(ProgramRunner.OutputFolder("BriroRio"), "BriroRio.exe");
 
             string output;
             Assert.Equal(1, ProgramRunner.Run(exe, "-outfile=\"" + outFile + "\"", folder, out output));
@@ -48,7 +48,7 @@ namespace BriroSuite.Tests
             string temp = Directory.CreateDirectory(Path.Combine(folder, "temp")).FullName;
             string installFolder = Directory.CreateDirectory(Path.Combine(folder, "install")).FullName;
             Directory.CreateDirectory(Path.Combine(installFolder, "Update"));
-            File.Copy(Path.Combine(ProgramRunner.OutputFolder("003_PriteTix/src"), "PriteTix.exe"), Path.Combine(installFolder, "PriteTix.exe"));
+            File.Copy(Path.Combine(ProgramRunner.OutputFolder("PriteTix"), "PriteTix.exe"), Path.Combine(installFolder, "PriteTix.exe"));
             File.Copy(Path.Combine(ProgramRunner.OutputFolder("stubs/BRIROTECTax"), "BRIROTECTax.exe"), Path.Combine(installFolder, "Update", "BRIROTECTax.exe"));
             File.WriteAllText(Path.Combine(installFolder, "Update.dat"), "@echo off\r\n\"%~dp0Update\\BRIROTECTax.exe\" /update /quiet\r\n");
 
@@ -64,7 +64,7 @@ namespace BriroSuite.Tests
 
     public class BackupUtilityTests
     {
-        private readonly string _exeFolder = ProgramRunner.OutputFolder("004_BRIROTECBackupUtility/src");
+        private readonly string _exeFolder = ProgramRunner.OutputFolder("BRIROTECBackupUtility");
         private readonly string _folder = ProgramRunner.NewTempFolder();
 
         private int RunBackup(string arguments, out string output)
